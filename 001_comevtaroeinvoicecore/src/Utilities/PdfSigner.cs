@@ -1,0 +1,25 @@
+using ESignLibrary;
+using System;
+using System.Security.Cryptography.X509Certificates;
+
+namespace com.evtaro.einvoice.core.Utilities
+{
+    public static class PdfSigner
+    {
+        public static byte[] Sign(byte[] sByteData, X509Certificate2 cert)
+        {
+            ESign.PathOfFont = AppDomain.CurrentDomain.BaseDirectory + "times.ttf";
+            Logger.Infor(ESign.PathOfFont);
+            ESign.signRender = 3;
+            ESign.signHeight = 40;
+            ESign.signWidth = 200;
+            ESign.trang = 1;
+            ESign.LeDoc = 1;
+            ESign.LeNgang = 0;
+
+            ESign.ETAXSignPDFTSD(cert, DateTime.Now, sByteData, ref sByteData);
+
+            return sByteData;
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+
+namespace com.evtaro.einvoice.host
+{
+    using com.evtaro.einvoice.core.Utilities;
+    using Newtonsoft.Json.Linq;
+
+    internal static class DataHelper
+    {
+        internal static JObject Read()
+        {
+            try
+            {                
+                Logger.Infor("Enter Read");
+                var stream = Console.OpenStandardInput();
+                var length = 0;
+                var lengthBytes = new byte[4];
+                stream.Read(lengthBytes, 0, 4);
+                length = BitConverter.ToInt32(lengthBytes, 0);
+                Logger.Infor(string.Format("length:{0}", length));
+                if (length < 0)
+                {
+                    throw new InvalidDataException("Negative message length.");
+                }
+
+                var content = new System.Text.StringBuilder();
+                var chunk = new char[Math.Min(length, 4096)];
+                using (var reader = new StreamReader(stream))
+                {
+                    while (content.Length < length)
+                    {
+                        var read = reader.Read(chunk, 0, Math.Min(chunk.Length, length - content.Length));
+                        if (read <= 0)
+                        {
+                            break;
+                        }
+                        content.Append(chunk, 0, read);
+                    }
+                }
+
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(content.ToString());
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+                throw new Exception("INVALID_CONTENT");
+            }
+
+        }
+
+        public static void Write(JToken data)
+        {
+            Logger.Infor("Begin write");
+            var json = new JObject
+            {
+                ["data"] = data
+            };
+
+            var bytes = default(byte[]);
+            try
+            {
+                bytes = System.Text.Encoding.UTF8.GetBytes(json.ToString(Formatting.None));
+            }
+            catch
+            {
+                Logger.Infor(json.ToString(Formatting.None));
+            }
+
+            var stdout = Console.OpenStandardOutput();
+            stdout.WriteByte((byte)((bytes.Length >> 0) & 0xFF));
+            stdout.WriteByte((byte)((bytes.Length >> 8) & 0xFF));
+            stdout.WriteByte((byte)((bytes.Length >> 16) & 0xFF));
+            stdout.WriteByte((byte)((bytes.Length >> 24) & 0xFF));
+            stdout.Write(bytes, 0, bytes.Length);
+            stdout.Flush();
+            Logger.Infor("End Write");
+        }
+    }
+}
