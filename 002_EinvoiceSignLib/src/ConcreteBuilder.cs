@@ -61,7 +61,7 @@ namespace EinvoiceSignLib
                                  && !_sigEiv.isBkeChungTuTNCN
                                  && !_sigEiv.isMTTSingle;
             _sigEiv.isBienLaiCangvu = _sigEiv.isSignTT32 && (_sigEiv.bienLaiGiayPhepVao != null || _sigEiv.bienLaiGiayPhepRoi != null);
-            _sigEiv.isSignTT92 = _attrId == "data92";
+            _sigEiv.isSignTT92 = _sigEiv.DataId == "data92";
             // Nếu không phải hóa đơn thử hoặc có từ 2 lần ký trở lên thì ký TT32, TT78
             _sigEiv.isSignTT78 = _sigEiv.DataId == "data78"
                                  || _sigEiv.DataId == "data123"

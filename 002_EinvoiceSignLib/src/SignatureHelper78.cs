@@ -57,7 +57,7 @@ namespace EinvoiceSignLib
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(reference);
 
-            var referenceObject = new Reference { Uri = "#Object-" + signerReal };
+            var referenceObject = new Reference { Uri = "#Object-" + signedXml.Signature.Id };
             referenceObject.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(referenceObject);
 

@@ -46,7 +46,7 @@ namespace com.evtaro.einvoice.core.Utilities
                     msi.Position = 0;
                     using (var gs = new GZipStream(msi, CompressionMode.Decompress))
                     {
-                        gs.Read(buffer, 0, buffer.Length);
+                        gs.ReadExactly(buffer, 0, buffer.Length);
                     }
 
                     var result = Encoding.UTF8.GetString(buffer);
