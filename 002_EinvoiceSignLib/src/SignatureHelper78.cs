@@ -398,6 +398,10 @@ namespace EinvoiceSignLib
                     ndb.AppendChild(signedXml);
                 }
             }
+            else if (isIPublisher)
+            {
+                xmlDocument.SelectSingleNode("//DSCKS/NNT").AppendChild(signedXml);
+            }
         }
 
         private static void GenerateXMLSignMayTinhTien(XmlDocument xmlDocument, XmlElement signedXml, string signer)

@@ -22,6 +22,7 @@ namespace Security.Tests
         [InlineData("<HDon><DLHDon Id=\"data123\"><TTChung><NLap>{0}</NLap></TTChung></DLHDon></HDon>", "buyer", "/HDon/DSCKS/NMua/s:Signature[@Id='NMua']")]
         [InlineData("<HDon><DLHDon id=\"data92\"><TTChung><NLap>{0}</NLap></TTChung></DLHDon></HDon>", "seller", "/HDon/DSCKS/NBan/s:Signature[@Id='NBan']")]
         [InlineData("<TKhai><DLTKhai Id=\"data123\" /></TKhai>", "seller", "/TKhai/DSCKS/NNT/s:Signature[@Id='NNT-data123']")]
+        [InlineData("<TKhai><DLTKhai Id=\"data123\" /><DSCKS><NNT /><CCKSKhac /></DSCKS></TKhai>", "seller", "/TKhai/DSCKS/NNT/s:Signature[@Id='NNT-data123']")]
         [InlineData("<BLai><DLBLai Id=\"data123\" /></BLai>", "seller", "/BLai/DSCKS/TCTPhi/s:Signature[@Id='TCTPhi-data123']")]
         [InlineData("<CTu><DLCTu Id=\"data123\" /></CTu>", "seller", "/CTu/DSCKS/TCTTNhap/s:Signature[@Id='TCTTNhap-data123']")]
         [InlineData("<BTHop><DLBTHop Id=\"data123\"><TTChung><TCCTTNhap>1</TCCTTNhap></TTChung></DLBTHop></BTHop>", "seller", "/BTHop/DSCKS/TChuc/s:Signature[@Id='TChuc-data123']")]
