@@ -35,7 +35,7 @@ namespace com.evtaro.einvoice.core
             catch (Exception ex)
             {
                 Logger.Error(ex);
-                Logger.Infor("Error Data: " + data["data"].Value<string>());
+                Logger.Infor("Error Data: " + data["data"]?.Value<string>());
                 return new SignJson { Result = "ERROR", Note = ex.Message };
             }
         }
@@ -94,16 +94,17 @@ namespace com.evtaro.einvoice.core
 
                 var jsonSub = new SignJson { PdfDatas = new List<EContract> { new EContract() } };
 
+                var urlDomain = ConfigurationSettings.AppSettings["apiSign"] ?? "https://api.contract-service.example";
                 try
                 {
+                    // the service account goes only to the configured contract service's host
+                    if (json.UrlApi.Host != new Uri(urlDomain).Host) throw new UriFormatException();
                     URL_DATA = new Uri(json.UrlApi, URL_API_DATA);
                     URL_UPDATE = new Uri(json.UrlApi, URL_API_UPDATE);
 
                 }
                 catch (Exception)
                 {
-                    var urlDomain = ConfigurationSettings.AppSettings["apiSign"] ?? "https://api.contract-service.example";
-
                     URL_DATA = new Uri(new Uri(urlDomain), URL_API_DATA);
                     URL_UPDATE = new Uri(new Uri(urlDomain), URL_API_UPDATE);
                 }

@@ -61,6 +61,16 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void The_service_account_goes_only_to_the_configured_service_host()
+        {
+            File.WriteAllBytes(Path.Combine(_folder, "1.pdf"), HostTests.MakePdf(1));
+            var data = HostTests.Encode(new { HostTests.TaxCode, UrlApi = _url.Replace("127.0.0.1", "localhost"), PdfDatas = new[] { new { Id = 1, X = 60, Y = 80, PageIndex = 1 } } });
+
+            Assert.Equal("{\"Result\":\"ERROR\",\"Note\":\"SIGN_ERROR\"}", ExtensionClient.ExtensionClient.Send(data));
+            Assert.False(File.Exists(Path.Combine(_folder, "1.signed.pdf")));
+        }
+
         private static bool Listening(int port)
         {
             try

@@ -23,11 +23,28 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void A_test_tax_code_accepts_any_certificate()
+        public void A_test_tax_code_and_a_test_certificate_go_only_together()
         {
             using (new TestCertificate("0318888805"))
             {
+                Assert.Equal("CERT_NOTMATCH", Assert.Throws<Exception>(() => Token.GetCertificate("0301472278")).Message);
+            }
+
+            using (new TestCertificate("0101300111"))
+            {
                 Assert.Equal(SignatureError.Ok, Token.GetCertificate("0301472278").Error);
+                Assert.Equal("CERT_NOTMATCH", Assert.Throws<Exception>(() => Token.GetCertificate("0318888805")).Message);
+            }
+        }
+
+        [Fact]
+        public void A_revoked_certificate_is_refused()
+        {
+            using (var authority = new TestAuthority())
+            using (var cert = new TestCertificate("0318888807", issuer: authority))
+            {
+                authority.Revoke(cert.Certificate);
+                Assert.Equal("CERT_CRL", Assert.Throws<Exception>(() => Token.GetCertificate("0318888807")).Message);
             }
         }
 

@@ -31,14 +31,14 @@ namespace com.evtaro.einvoice.core.Utilities
         {
             string taxInput = taxCode?.Trim();
             if (taxInput?.Contains("0101300842") == true) taxInput = "0101300842";
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
             store.Open(OpenFlags.OpenExistingOnly);
             var certs = GetCertificates(store.Certificates, taxInput);
 
             if (certs.Count <= 0)
             {
-                var store2 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                using var store2 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store2.Open(OpenFlags.OpenExistingOnly);
                 certs = GetCertificates(store2.Certificates, taxInput);
                 if (certs.Count <= 0)
@@ -76,7 +76,7 @@ namespace com.evtaro.einvoice.core.Utilities
             var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
-            chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(1000L);
+            chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromMilliseconds(1000);
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
             chain.ChainPolicy.VerificationTime = DateTime.Now;
 
@@ -132,7 +132,7 @@ namespace com.evtaro.einvoice.core.Utilities
             string taxCodeCompare;
             foreach (var taxCodeItem in taxcodes)
             {
-                if (taix0CAccept.Contains(taxCode) || taix0CAccept.Contains(taxCodeItem))
+                if (taix0CAccept.Contains(taxCode) && taix0CAccept.Contains(taxCodeItem))
                 {
                     Logger.Infor("Taxcode Test");
                     return true;
