@@ -103,7 +103,7 @@ namespace EinvoiceSignLib
         public SignatureEiv GetSetDataSignatureEiv()
         {
             SetData();
-            return _sigEiv.GetSetDataSignatureEiv();
+            return _sigEiv.GetSignatureEiv();
         }
     }
 

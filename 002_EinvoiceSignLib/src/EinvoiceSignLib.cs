@@ -26,6 +26,10 @@ namespace EinvoiceSignLib
 
             signedXml.AddReference(reference);
 
+            var referenceObject = new Reference { Uri = "#Object-" + signedXml.Signature.Id };
+            referenceObject.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signedXml.AddReference(referenceObject);
+
             var keyInfo = new KeyInfo();
             keyInfo.AddClause(new KeyInfoX509Data(signingCertificate));
             signedXml.KeyInfo = keyInfo;
@@ -98,7 +102,7 @@ namespace EinvoiceSignLib
             DataObject dataObject = new DataObject
             {
                 Data = xmlSignedProperties.SelectNodes("."),
-                Id = "datasign"
+                Id = "Object-" + signer
             };
             signedXml.AddObject(dataObject);
         }
@@ -328,7 +332,9 @@ namespace EinvoiceSignLib
                 return false;
             // load signature element to document
             signedXml.LoadXml(sigElement);
-            return signedXml.CheckSignature();
+            // check the signature with its certificate, which must chain to a trusted root
+            var certificate = GetCertByXML(xmlDoc, "seller");
+            return certificate != null && signedXml.CheckSignature(certificate, false);
         }
 
         public static bool ValidateNgayHoaDon(XmlDocument xmldoc, X509Certificate2 cert)
@@ -442,7 +448,7 @@ namespace EinvoiceSignLib
                 foreach (XmlNode node in nodeList)
                 {
                     // Check current Signature element's id
-                    if (!isNeedSearch || node.Attributes["Id"].Value.ToLower().Equals(signatureId)) //NMua
+                    if (!isNeedSearch || node.Attributes["Id"]?.Value.ToLower().Equals(signatureId) == true) //NMua
                     {
                         var certModulusStr = string.Empty;
                         if (node["KeyInfo"] != null && node["KeyInfo"]["X509Data"] != null && node["KeyInfo"]["X509Data"]["X509Certificate"] != null)

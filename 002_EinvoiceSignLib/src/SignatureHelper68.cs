@@ -34,6 +34,10 @@ namespace EinvoiceSignLib
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(reference);
 
+            var referenceObject = new Reference { Uri = "#Object-" + signedXml.Signature.Id };
+            referenceObject.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signedXml.AddReference(referenceObject);
+
             var keyInfo = new KeyInfo();
             keyInfo.AddClause(new KeyInfoX509Data(signingCertificate));
             signedXml.KeyInfo = keyInfo;
@@ -113,7 +117,7 @@ namespace EinvoiceSignLib
             // Add the object
             var xadesObject = new DataObject();
             xadesObject.Data = signedPropertiesElement.SelectNodes(".");
-            xadesObject.Id = "datasign";
+            xadesObject.Id = "Object-" + signer;
             signedXml.AddObject(xadesObject);
         }
 

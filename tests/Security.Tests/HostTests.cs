@@ -45,7 +45,7 @@ namespace Security.Tests
 
             var invoices = reply["Eivs"];
             Assert.All(invoices, invoice => Assert.Equal("OK", (string)invoice["Result"]));
-            Assert.True(EinvoiceSignLib.XmlSigner.VerifyXmlFile(XmlSignerTests.Load((string)invoices[0]["Content"])));
+            Assert.True(XmlSignerTests.CheckSignature(XmlSignerTests.Load((string)invoices[0]["Content"]), "//s:Signature[@Id='seller']"));
             Assert.True(XmlSignerTests.CheckSignature(XmlSignerTests.Load((string)invoices[1]["Content"]), "//s:Signature[@Id='NBan-data123']"));
             Assert.True(XmlSignerTests.CheckSignature(XmlSignerTests.Load((string)invoices[1]["Manifest"]), "//s:Signature[@Id='NBan-data123']"));
             Assert.Equal("1.0", (string)reply["SignVersion"]);

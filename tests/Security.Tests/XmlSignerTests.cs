@@ -38,18 +38,40 @@ namespace Security.Tests
             var signed = Load(XmlSigner.Sign(doc, _cert.Certificate, "data", signer));
 
             Assert.True(CheckSignature(signed, signaturePath));
+
+            // the signing time is covered by the signature too
+            var signingTimes = signed.GetElementsByTagName("SigningTime");
+            signingTimes[signingTimes.Count - 1].InnerText = "2000-01-01T00:00:00";
+            Assert.False(CheckSignature(signed, signaturePath));
         }
 
         [Fact]
         public void VerifyXmlFile_accepts_a_signed_document_and_refuses_a_changed_one()
         {
-            var signed = Load(XmlSigner.Sign(Load(Tt32), _cert.Certificate, "data", "seller"));
-            Assert.True(XmlSigner.VerifyXmlFile(signed));
-            Assert.Equal(_cert.Certificate.Thumbprint, XmlSigner.GetCertByXML(signed, "seller").Thumbprint);
+            using (var authority = new TestAuthority())
+            using (var cert = new TestCertificate("0318888808", inStore: false, issuer: authority))
+            {
+                var signed = Load(XmlSigner.Sign(Load(Tt32), cert.Certificate, "data", "seller"));
+                Assert.True(XmlSigner.VerifyXmlFile(signed));
+                Assert.Equal(cert.Certificate.Thumbprint, XmlSigner.GetCertByXML(signed, "seller").Thumbprint);
 
-            signed.GetElementsByTagName("inv:invoiceSeries")[0].InnerText = "BB/26E";
-            Assert.False(XmlSigner.VerifyXmlFile(signed));
-            Assert.False(XmlSigner.VerifyXmlFile(Load(Tt32)));
+                signed.GetElementsByTagName("inv:invoiceSeries")[0].InnerText = "BB/26E";
+                Assert.False(XmlSigner.VerifyXmlFile(signed));
+                Assert.False(XmlSigner.VerifyXmlFile(Load(Tt32)));
+            }
+
+            // a certificate that no trusted authority issued
+            Assert.False(XmlSigner.VerifyXmlFile(Load(XmlSigner.Sign(Load(Tt32), _cert.Certificate, "data", "seller"))));
+        }
+
+        [Fact]
+        public void The_director_reads_a_multi_invoice_cash_register_message_once()
+        {
+            var director = new DirectorSignatureEiv { SignatureEiv = new ConCreteBuilder(Load("<TDiep><TTChung><MLTDiep>1007</MLTDiep></TTChung></TDiep>")) };
+
+            var data = director.GetSetDataSignatureEiv();
+
+            Assert.Equal((true, false), (data.isMTTMulti, data.isMTTSingle));
         }
 
         internal static XmlDocument Load(string xml)
