@@ -25,22 +25,20 @@ namespace com.evtaro.einvoice.host
                     throw new InvalidDataException("Negative message length.");
                 }
 
-                var content = new System.Text.StringBuilder();
-                var chunk = new char[Math.Min(length, 4096)];
-                using (var reader = new StreamReader(stream))
+                // the length counts bytes: read exactly this message's bytes, then decode them
+                var content = new byte[length];
+                var total = 0;
+                while (total < length)
                 {
-                    while (content.Length < length)
+                    var read = stream.Read(content, total, length - total);
+                    if (read <= 0)
                     {
-                        var read = reader.Read(chunk, 0, Math.Min(chunk.Length, length - content.Length));
-                        if (read <= 0)
-                        {
-                            break;
-                        }
-                        content.Append(chunk, 0, read);
+                        break;
                     }
+                    total += read;
                 }
 
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(content.ToString());
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(System.Text.Encoding.UTF8.GetString(content, 0, total));
             }
             catch (Exception ex)
             {

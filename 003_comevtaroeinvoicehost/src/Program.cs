@@ -37,7 +37,7 @@ namespace com.evtaro.einvoice.host
                     }
                     else
                     {
-                        DataHelper.Write("{\"Result\":\"" + result.Result + "\",\"Note\":\"" + result.Note + "\"}");
+                        DataHelper.Write(JsonConvert.SerializeObject(new { result.Result, result.Note }));
                     }
 
                     if (result.Result == "EXIT")
