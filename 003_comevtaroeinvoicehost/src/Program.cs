@@ -20,8 +20,8 @@ namespace com.evtaro.einvoice.host
                 JObject json = null;
                 while ((json = DataHelper.Read()) != null)
                 {
-                    var data = json["data"].Value<string>();
-                    if (data.ToUpper().Equals("TEST"))
+                    var data = json["data"]?.Value<string>();
+                    if (data?.ToUpper().Equals("TEST") == true)
                     {
                         Logger.Infor("Enter Test func");
                         Logger.Infor("Data:" + data);
