@@ -24,26 +24,37 @@ namespace ExtensionClient
         }
 
         /// <summary>Sends {"data": data} to a new host process and gives back the reply's data.</summary>
-        public static string Send(string data)
+        public static string Send(string data) => SendAll(data)[0];
+
+        /// <summary>Sends each {"data": data} to one new host process, all written before any reply is read, and gives back the replies' data.</summary>
+        public static string[] SendAll(params string[] data)
         {
             var hostPath = typeof(ExtensionClient).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostPath").Value;
             var start = new ProcessStartInfo("dotnet", new[] { hostPath }) { RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var host = Process.Start(start))
             {
-                var message = Encoding.UTF8.GetBytes(new JObject { ["data"] = data }.ToString(Formatting.None));
                 var stdin = host.StandardInput.BaseStream;
-                stdin.Write(BitConverter.GetBytes(message.Length));
-                stdin.Write(message);
+                foreach (var item in data)
+                {
+                    var message = Encoding.UTF8.GetBytes(new JObject { ["data"] = item }.ToString(Formatting.None));
+                    stdin.Write(BitConverter.GetBytes(message.Length));
+                    stdin.Write(message);
+                }
                 stdin.Flush();
 
                 var stdout = host.StandardOutput.BaseStream;
-                var length = new byte[4];
-                stdout.ReadExactly(length);
-                var reply = new byte[BitConverter.ToInt32(length)];
-                stdout.ReadExactly(reply);
+                var replies = new string[data.Length];
+                for (var i = 0; i < replies.Length; i++)
+                {
+                    var length = new byte[4];
+                    stdout.ReadExactly(length);
+                    var reply = new byte[BitConverter.ToInt32(length)];
+                    stdout.ReadExactly(reply);
+                    replies[i] = JObject.Parse(Encoding.UTF8.GetString(reply))["data"].Value<string>();
+                }
                 host.StandardInput.Close();
                 host.WaitForExit();
-                return JObject.Parse(Encoding.UTF8.GetString(reply))["data"].Value<string>();
+                return replies;
             }
         }
     }

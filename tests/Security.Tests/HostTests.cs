@@ -4,10 +4,8 @@ using iTextSharp.text.pdf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Xunit;
 using Client = ExtensionClient.ExtensionClient;
@@ -83,31 +81,11 @@ namespace Security.Tests
         [Fact]
         public void Messages_sent_back_to_back_are_each_answered()
         {
-            var hostPath = typeof(Client).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostPath").Value;
-            using (var host = Process.Start(new ProcessStartInfo("dotnet", new[] { hostPath }) { RedirectStandardInput = true, RedirectStandardOutput = true }))
-            {
-                // the first holds accented text, so its byte count is more than its character count
-                foreach (var data in new[] { "Hóa đơn", Encode(new { TaxCode, Eivs = new object[0] }) })
-                {
-                    var message = Encoding.UTF8.GetBytes(new JObject { ["data"] = data }.ToString(Formatting.None));
-                    host.StandardInput.BaseStream.Write(BitConverter.GetBytes(message.Length));
-                    host.StandardInput.BaseStream.Write(message);
-                }
-                host.StandardInput.Close();
+            // the first holds accented text, so its byte count is more than its character count
+            var replies = Client.SendAll("Hóa đơn", Encode(new { TaxCode, Eivs = new object[0] }));
 
-                var replies = new string[2];
-                for (var i = 0; i < replies.Length; i++)
-                {
-                    var length = new byte[4];
-                    host.StandardOutput.BaseStream.ReadExactly(length);
-                    var reply = new byte[BitConverter.ToInt32(length)];
-                    host.StandardOutput.BaseStream.ReadExactly(reply);
-                    replies[i] = (string)JObject.Parse(Encoding.UTF8.GetString(reply))["data"];
-                }
-
-                Assert.StartsWith("{\"Result\":\"ERROR\",\"Note\":\"INVALID_CONTENT", replies[0]);
-                Assert.Equal("{\"Result\":\"ERROR\",\"Note\":\"INVALID_CONTENT\"}", replies[1]);
-            }
+            Assert.StartsWith("{\"Result\":\"ERROR\",\"Note\":\"INVALID_CONTENT", replies[0]);
+            Assert.Equal("{\"Result\":\"ERROR\",\"Note\":\"INVALID_CONTENT\"}", replies[1]);
         }
 
         [Fact]
