@@ -5,11 +5,11 @@ namespace EinvoiceSignLib
     /// <summary>
     /// The 'ConcreteBuilder' class
     /// </summary>
-    public class ConCreteBuilder : IBuilder
+    public class ConcreteBuilder : IBuilder
     {
         private SignatureEiv _sigEiv = new SignatureEiv();
 
-        public ConCreteBuilder(XmlDocument xmldoc)
+        public ConcreteBuilder(XmlDocument xmldoc)
         {
             SetDataXML(xmldoc);
         }
@@ -49,10 +49,10 @@ namespace EinvoiceSignLib
                 }
             }
 
-            var _attrId = _sigEiv.nodeTT68?.Attributes["Id"]?.Value;
-            _sigEiv.DataId = string.IsNullOrEmpty(_attrId)
+            var attrId = _sigEiv.nodeTT68?.Attributes["Id"]?.Value;
+            _sigEiv.DataId = string.IsNullOrEmpty(attrId)
                 ? _sigEiv.nodeTT68?.Attributes["id"]?.Value // Non-case sensitive
-                : _attrId;
+                : attrId;
 
             _sigEiv.isSignTT32 = _sigEiv.nodeTT68 == null
                                  && !_sigEiv.isTBaoToKhai
@@ -60,7 +60,7 @@ namespace EinvoiceSignLib
                                  && !_sigEiv.isChungTuTNCN
                                  && !_sigEiv.isBkeChungTuTNCN
                                  && !_sigEiv.isMTTSingle;
-            _sigEiv.isBienLaiCangvu = _sigEiv.isSignTT32 && (_sigEiv.bienLaiGiayPhepVao != null || _sigEiv.bienLaiGiayPhepRoi != null);
+            _sigEiv.isBienLaiCangVu = _sigEiv.isSignTT32 && (_sigEiv.bienLaiGiayPhepVao != null || _sigEiv.bienLaiGiayPhepRoi != null);
             _sigEiv.isSignTT92 = _sigEiv.DataId == "data92";
             // Nếu không phải hóa đơn thử hoặc có từ 2 lần ký trở lên thì ký TT32, TT78
             _sigEiv.isSignTT78 = _sigEiv.DataId == "data78"
@@ -151,6 +151,6 @@ namespace EinvoiceSignLib
         public bool isSignTT78 { get; set; } //  = false
         public bool isChangePassWord { get; set; } //  = false
         public string DataId { get; set; }
-        public bool isBienLaiCangvu { get; set; }
+        public bool isBienLaiCangVu { get; set; }
     }
 }

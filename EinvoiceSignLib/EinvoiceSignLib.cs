@@ -172,14 +172,14 @@ namespace EinvoiceSignLib
             if (uri?.StartsWith("#") != true)
                 uri = "#" + uri;
 
-            IBuilder builder = new ConCreteBuilder(xmldoc);
+            IBuilder builder = new ConcreteBuilder(xmldoc);
             SignatureEiv data = builder.GetSetDataSignatureEiv();
 
             if (data.isMTTSingle)
                 uri = "#dataMTT";
 
             if (data.isSignTT32)
-                return XmlSigner.SignAll(xmldoc, cert, uri, signer, data.isBienLaiCangvu);
+                return XmlSigner.SignAll(xmldoc, cert, uri, signer, data.isBienLaiCangVu);
             else if (data.isSignTT92)
                 return SignatureHelper92.Sign92(cert, xmldoc, uri, signer);
             else if (data.isSignTT78)
@@ -198,7 +198,7 @@ namespace EinvoiceSignLib
             else // Sign TT68
                 return SignatureHelper68.Sign68(cert, xmldoc, uri, signer);
         }
-        private static string SignAll(XmlDocument xmldoc, X509Certificate2 cert, string uri, string signer, bool isCangVuBienLai = false)
+        private static string SignAll(XmlDocument xmldoc, X509Certificate2 cert, string uri, string signer, bool isBienLaiCangVu = false)
         {
             if (string.IsNullOrEmpty(uri))
                 throw new Exception("Chưa cung cấp thông tin id thẻ invoiceData");
@@ -233,7 +233,7 @@ namespace EinvoiceSignLib
 
             signedXml.KeyInfo = keyInfo;
 
-            AddProperties(xmldoc, signedXml, cert, signer, isCangVuBienLai);
+            AddProperties(xmldoc, signedXml, cert, signer, isBienLaiCangVu);
 
             signedXml.ComputeSignature();
             XmlElement xmlDigitalSignature = signedXml.GetXml();

@@ -72,17 +72,17 @@ namespace EinvoiceSignLib
             qualifyingPropertiesElement.AppendChild(signedPropertiesElement);
             objectElement.AppendChild(signedPropertiesElement);
 
-            var xmlDigitalSignature = document.CreateElement("SignatureProperty");
-            xmlDigitalSignature.SetAttribute("Id", "SignatureProperty-" + signer);
-            xmlDigitalSignature.SetAttribute("Target", "#" + signer);
-            signedPropertiesElement.AppendChild(xmlDigitalSignature);
+            var signaturePropertyElement = document.CreateElement("SignatureProperty");
+            signaturePropertyElement.SetAttribute("Id", "SignatureProperty-" + signer);
+            signaturePropertyElement.SetAttribute("Target", "#" + signer);
+            signedPropertiesElement.AppendChild(signaturePropertyElement);
 
             var signingTimeElement = document.CreateElement("SigningTime");
             signingTimeElement.InnerText = DateTime.Now.ToString(ngayLap + "THH:mm:ss");
-            xmlDigitalSignature.AppendChild(signingTimeElement);
+            signaturePropertyElement.AppendChild(signingTimeElement);
 
             var signingCertificateElement = document.CreateElement("SigningCertificate");
-            xmlDigitalSignature.AppendChild(signingCertificateElement);
+            signaturePropertyElement.AppendChild(signingCertificateElement);
 
             //Cert
             var certElement = document.CreateElement("Cert");

@@ -45,11 +45,11 @@ namespace EinvoiceSignLib
             }
             signerReal = signerReal + "-" + uri.Replace("#", "");
 
-            string _signer = objSign.isBienLai ? defaultSignerBuyerBL : defaultSignerBuyer;
+            string signerBuyer = objSign.isBienLai ? defaultSignerBuyerBL : defaultSignerBuyer;
 
             SignedXml signedXml = new SignedXml(xmlDocument)
             {
-                Signature = { Id = string.IsNullOrEmpty(signer) || signer == "seller" ? signerReal : _signer },
+                Signature = { Id = string.IsNullOrEmpty(signer) || signer == "seller" ? signerReal : signerBuyer },
                 SigningKey = signingCertificate.PrivateKey
             };
 
@@ -81,36 +81,36 @@ namespace EinvoiceSignLib
             signedXml.ComputeSignature();
 
             //Ghi chữ ký
-            XmlElement myCustomFragment = signedXml.GetXml();
+            XmlElement xmlDigitalSignature = signedXml.GetXml();
 
             //Ghi vào hóa đơn điện tử
             if (objSign.isTBaoToKhai)
             {
-                GenerateXMLSignTT123(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignTT123(xmlDocument, xmlDigitalSignature, signer);
             }
             else if (objSign.isBienLai)
             {
-                GenerateXMLSignBienLai(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignBienLai(xmlDocument, xmlDigitalSignature, signer);
             }
             else if (objSign.isChungTuTNCN)
             {
-                GenerateXMLSignThueTNCN(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignThueTNCN(xmlDocument, xmlDigitalSignature, signer);
             }
             else if (objSign.isBkeChungTuTNCN)
             {
-                GenerateXMLSignBkeThueTNCN(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignBkeThueTNCN(xmlDocument, xmlDigitalSignature, signer);
             }
             else if (objSign.isMTTSingle)
             {
-                GenerateXMLSignMayTinhTien(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignMayTinhTien(xmlDocument, xmlDigitalSignature, signer);
             }
             else if (objSign.isChangePassWord)
             {
-                GenerateXMLSignChangpass(xmlDocument, myCustomFragment, signer);
+                GenerateXMLSignChangpass(xmlDocument, xmlDigitalSignature, signer);
             }
             else
             {
-                GenerateXMLSign(xmlDocument, myCustomFragment, signer, "//HDon");
+                GenerateXMLSign(xmlDocument, xmlDigitalSignature, signer, "//HDon");
             }
 
             //Trả về nội dung
@@ -133,14 +133,14 @@ namespace EinvoiceSignLib
             qualifyingPropertiesElement.AppendChild(signedPropertiesElement);
             objectElement.AppendChild(signedPropertiesElement);
 
-            var xmlDigitalSignature = document.CreateElement("SignatureProperty");
-            xmlDigitalSignature.SetAttribute("Id", "SignatureProperty-" + signer);
-            xmlDigitalSignature.SetAttribute("Target", "#" + signer);
-            signedPropertiesElement.AppendChild(xmlDigitalSignature);
+            var signaturePropertyElement = document.CreateElement("SignatureProperty");
+            signaturePropertyElement.SetAttribute("Id", "SignatureProperty-" + signer);
+            signaturePropertyElement.SetAttribute("Target", "#" + signer);
+            signedPropertiesElement.AppendChild(signaturePropertyElement);
 
             var signingTimeElement = document.CreateElement("SigningTime");
             signingTimeElement.InnerText = System.DateTime.Now.ToString(System.DateTime.Now.ToString("yyyy-MM-dd") + "THH:mm:ss");
-            xmlDigitalSignature.AppendChild(signingTimeElement);
+            signaturePropertyElement.AppendChild(signingTimeElement);
 
             // Add the object
             var xadesObject = new DataObject();
@@ -362,14 +362,14 @@ namespace EinvoiceSignLib
             XmlElement signedPropertiesElement = document.CreateElement("SignatureProperties");
             qualifyingPropertiesElement.AppendChild(signedPropertiesElement);
 
-            var xmlDigitalSignature = document.CreateElement("SignatureProperty");
-            xmlDigitalSignature.SetAttribute("Id", "SignatureProperty-" + signer);
-            xmlDigitalSignature.SetAttribute("Target", "#" + signer);
-            signedPropertiesElement.AppendChild(xmlDigitalSignature);
+            var signaturePropertyElement = document.CreateElement("SignatureProperty");
+            signaturePropertyElement.SetAttribute("Id", "SignatureProperty-" + signer);
+            signaturePropertyElement.SetAttribute("Target", "#" + signer);
+            signedPropertiesElement.AppendChild(signaturePropertyElement);
 
             var signingTimeElement = document.CreateElement("SigningTime");
             signingTimeElement.InnerText = System.DateTime.Now.ToString(ngayLap + "THH:mm:ss");
-            xmlDigitalSignature.AppendChild(signingTimeElement);
+            signaturePropertyElement.AppendChild(signingTimeElement);
 
             // Add the object
             var xadesObject = new DataObject();

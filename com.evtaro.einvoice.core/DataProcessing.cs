@@ -80,9 +80,9 @@ namespace com.evtaro.einvoice.core
             }
             else if (json.PdfDatas?.Count > 0)
             {
-                var concontracts = json.PdfDatas;
+                var contracts = json.PdfDatas;
 
-                if (concontracts.Count == 0)
+                if (contracts.Count == 0)
                 {
                     json.Note = "Error";
                     throw new Exception("INVALID_CONTENT");
@@ -109,26 +109,26 @@ namespace com.evtaro.einvoice.core
                     URL_UPDATE = new Uri(new Uri(urlDomain), URL_API_UPDATE);
                 }
 
-                foreach (var concontract in concontracts)
+                foreach (var contract in contracts)
                 {
                     try
                     {
-                        Logger.Infor($"PdfSigner Id: {concontract.Id} Guid: {concontract.Guid} X: {concontract.X} Y: {concontract.Y} PageIndex: {concontract.PageIndex} ");
-                        jsonSub.PdfDatas[0] = concontract;
+                        Logger.Infor($"PdfSigner Id: {contract.Id} Guid: {contract.Guid} X: {contract.X} Y: {contract.Y} PageIndex: {contract.PageIndex} ");
+                        jsonSub.PdfDatas[0] = contract;
 
-                        concontract.PdfData = GetDataEConTract(jsonSub);
+                        contract.PdfData = GetDataEConTract(jsonSub);
 
-                        concontract.PdfData = EinvoiceSignLib.PdfSigner.Sign(concontract.PdfData, cert.Certificate, concontract.X, concontract.Y, concontract.PageIndex);
-                        concontract.Result = "OK";
+                        contract.PdfData = EinvoiceSignLib.PdfSigner.Sign(contract.PdfData, cert.Certificate, contract.X, contract.Y, contract.PageIndex);
+                        contract.Result = "OK";
 
-                        list.Add(concontract);
+                        list.Add(contract);
                     }
                     catch (Exception ex)
                     {
                         Logger.Error(ex);
-                        concontract.Result = "E";
-                        list.Add(concontract);
-                        if (ex.Message == "SIGN_ERROR" && concontracts.Count == 1)
+                        contract.Result = "E";
+                        list.Add(contract);
+                        if (ex.Message == "SIGN_ERROR" && contracts.Count == 1)
                         {
                             throw new Exception("SIGN_ERROR");
                         }
@@ -158,7 +158,7 @@ namespace com.evtaro.einvoice.core
                 catch (Exception e)
                 {
                     Logger.Infor($"UpdateDataEConTract Exception data");
-                    if (concontracts.Count == 1)
+                    if (contracts.Count == 1)
                         throw new Exception("SIGN_ERROR");
                 }
             }
@@ -316,8 +316,8 @@ namespace com.evtaro.einvoice.core
             {
                 obj.UserName = apiUserName;
                 obj.Password = apiPassword;
-                var baseStag = JsonConvert.SerializeObject(obj).Base64Encode().CompressString();
-                string json = "{'data':'" + baseStag +
+                var compressedData = JsonConvert.SerializeObject(obj).Base64Encode().CompressString();
+                string json = "{'data':'" + compressedData +
                  "'}";
 
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create(URL_UPDATE);

@@ -110,7 +110,7 @@ namespace com.evtaro.einvoice.core.Utilities
 
         private static bool IsValid(this X509Certificate2 cert, string taxCode)
         {
-            string[] taix0CAccept = { "0101300111", "0101300222", "0101300333", "0101300444", "0101300842-999", "0301472278" };
+            string[] testTaxCodes = { "0101300111", "0101300222", "0101300333", "0101300444", "0101300842-999", "0301472278" };
             string input = cert.Subject;
             List<string> taxcodes = Regex.Matches(input, @"\d{10}-{0,1}(\d{3}){0,1}")
                          .Cast<Match>()
@@ -132,7 +132,7 @@ namespace com.evtaro.einvoice.core.Utilities
             string taxCodeCompare;
             foreach (var taxCodeItem in taxcodes)
             {
-                if (taix0CAccept.Contains(taxCode) && taix0CAccept.Contains(taxCodeItem))
+                if (testTaxCodes.Contains(taxCode) && testTaxCodes.Contains(taxCodeItem))
                 {
                     Logger.Infor("Taxcode Test");
                     return true;

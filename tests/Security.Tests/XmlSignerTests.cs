@@ -67,7 +67,7 @@ namespace Security.Tests
         [Fact]
         public void The_director_reads_a_multi_invoice_cash_register_message_once()
         {
-            var director = new DirectorSignatureEiv { SignatureEiv = new ConCreteBuilder(Load("<TDiep><TTChung><MLTDiep>1007</MLTDiep></TTChung></TDiep>")) };
+            var director = new DirectorSignatureEiv { SignatureEiv = new ConcreteBuilder(Load("<TDiep><TTChung><MLTDiep>1007</MLTDiep></TTChung></TDiep>")) };
 
             var data = director.GetSetDataSignatureEiv();
 
