@@ -209,7 +209,7 @@ namespace EinvoiceSignLib
             if (!uri.StartsWith("#"))
                 uri = "#" + uri;
 
-            System.Security.Cryptography.Xml.SignedXml signedXml = new System.Security.Cryptography.Xml.SignedXml(xmldoc);
+            var signedXml = new SignedXml(xmldoc);
             signedXml.Signature.Id = signer;
             signedXml.SigningKey = cert.PrivateKey;
 
@@ -242,7 +242,7 @@ namespace EinvoiceSignLib
             return xmldoc.OuterXml;
         }
 
-        private static void AddProperties(XmlDocument document, System.Security.Cryptography.Xml.SignedXml signedXml, X509Certificate2 signingCertificate, string signer, bool isBienLaiCangVu = false)
+        private static void AddProperties(XmlDocument document, SignedXml signedXml, X509Certificate2 signingCertificate, string signer, bool isBienLaiCangVu = false)
         {
             // SignatureProperties
             XmlElement xmlObject = document.CreateElement("Object");
@@ -273,7 +273,7 @@ namespace EinvoiceSignLib
                 {
                     var firstSeriesChar = invoiceSeries.Trim().Substring(0, 1)?.ToUpper(); // "C", "K"
                     if (firstSeriesChar == "C" || firstSeriesChar == "K")
-                        tempSigningDate = DateTime.Now.ToString($"yyyy-MM-dd");
+                        tempSigningDate = DateTime.Now.ToString("yyyy-MM-dd");
                 }
             }
 
@@ -320,13 +320,9 @@ namespace EinvoiceSignLib
         }
         public static bool VerifyXmlFile(XmlDocument xmlDoc)
         {
-            System.Security.Cryptography.Xml.SignedXml signedXml = new System.Security.Cryptography.Xml.SignedXml(xmlDoc);
+            var signedXml = new SignedXml(xmlDoc);
             // Tìm phần tử Signature có Id = seller nếu không tìm thấy thì trả về false
-            XmlNode signNode = xmlDoc.SelectSingleNode("//*[@Id='seller']");
-            // get the Signature element from the document
-            var nodeList = xmlDoc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-
-            XmlElement sigElement = (XmlElement)signNode;
+            var sigElement = (XmlElement)xmlDoc.SelectSingleNode("//*[@Id='seller']");
             // check signature of document
             if (sigElement == null)
                 return false;
@@ -341,10 +337,9 @@ namespace EinvoiceSignLib
         {
             try
             {
-                System.DateTime dtEffCert = System.DateTime.Parse(cert.GetEffectiveDateString());
-                var effCert = dtEffCert.Date;
+                var effCert = DateTime.Parse(cert.GetEffectiveDateString()).Date;
 
-                System.Xml.XmlNode iHD = xmldoc.SelectSingleNode("//DLHDon");
+                XmlNode iHD = xmldoc.SelectSingleNode("//DLHDon");
                 if (iHD != null)
                 {
                     var attrId = iHD.Attributes["Id"]?.Value;
@@ -367,9 +362,8 @@ namespace EinvoiceSignLib
                     return true;
                 }
 
-                dtEffCert = DateTime.Parse(xmldoc.GetElementsByTagName("inv:invoiceIssuedDate")[0].InnerText);
-                var tempDate = dtEffCert.Date;
-                if (effCert > tempDate)
+                var invoiceDate = DateTime.Parse(xmldoc.GetElementsByTagName("inv:invoiceIssuedDate")[0].InnerText).Date;
+                if (effCert > invoiceDate)
                     return false;
             }
             catch
@@ -382,7 +376,7 @@ namespace EinvoiceSignLib
         {
             try
             {
-                var today = System.DateTime.Now.Date;
+                var today = DateTime.Now.Date;
                 var dateSignature = signDate.Date;
 
                 if (today > dateSignature) // Sign vào ngày sau ngày hợp lệ
@@ -390,7 +384,7 @@ namespace EinvoiceSignLib
                     return "CERT_NHTLHNSV"; // Ngày ký hiển thị trên hóa đơn lớn hơn ngày ký số (CERT_NHTLHNSV)
                 }
 
-                System.Xml.XmlNode iHD = xmldoc.SelectSingleNode("//DLHDon");
+                XmlNode iHD = xmldoc.SelectSingleNode("//DLHDon");
                 if (iHD != null)
                 {
                     var attrId = iHD.Attributes["Id"]?.Value;
@@ -424,7 +418,7 @@ namespace EinvoiceSignLib
                         return true;
 
                     var effCert = DateTime.Parse(cert.GetEffectiveDateString()).Date;
-                    var dateSign = DateTime.Parse(xmldoc.GetElementsByTagName($"inv:NGAY_BIEN_BAN")[0].InnerText).Date;
+                    var dateSign = DateTime.Parse(xmldoc.GetElementsByTagName("inv:NGAY_BIEN_BAN")[0].InnerText).Date;
 
                     if (effCert > dateSign)
                         return false;
@@ -440,7 +434,7 @@ namespace EinvoiceSignLib
         {
             try
             {
-                System.Security.Cryptography.Xml.SignedXml signedXml = new System.Security.Cryptography.Xml.SignedXml(xmlDoc);
+                var signedXml = new SignedXml(xmlDoc);
                 var nodeList = xmlDoc.GetElementsByTagName("Signature");
 
                 X509Certificate2 signingCert = null;
@@ -450,22 +444,14 @@ namespace EinvoiceSignLib
                     // Check current Signature element's id
                     if (!isNeedSearch || node.Attributes["Id"]?.Value.ToLower().Equals(signatureId) == true) //NMua
                     {
-                        var certModulusStr = string.Empty;
-                        if (node["KeyInfo"] != null && node["KeyInfo"]["X509Data"] != null && node["KeyInfo"]["X509Data"]["X509Certificate"] != null)
-                        {
-                            // Get cert modulus string
-                            certModulusStr = node["KeyInfo"]["X509Data"]["X509Certificate"].InnerText;
-                        }
-
                         signedXml.LoadXml(node as XmlElement);
 
                         // Get cert base on SignedXml
                         foreach (KeyInfoClause clause in signedXml.KeyInfo)
                         {
-                            if (clause is KeyInfoX509Data && ((KeyInfoX509Data)clause).Certificates.Count > 0)
+                            if (clause is KeyInfoX509Data x509Data && x509Data.Certificates.Count > 0)
                             {
-                                signingCert = (X509Certificate2)((KeyInfoX509Data)clause).Certificates[0];
-                                // Nếu find cert thành công thì ko cần check modulus
+                                signingCert = (X509Certificate2)x509Data.Certificates[0];
                                 break;
                             }
                         }

@@ -155,7 +155,7 @@ namespace com.evtaro.einvoice.core
                     json.PdfDatas.ForEach(x => x.PdfData = null);
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     Logger.Infor($"UpdateDataEConTract Exception data");
                     if (contracts.Count == 1)
@@ -188,7 +188,7 @@ namespace com.evtaro.einvoice.core
 
                 var message = "";
 
-                bool appendDateBB = false; ;
+                bool appendDateBB = false;
 
                 foreach (var invoice in invoices)
                 {

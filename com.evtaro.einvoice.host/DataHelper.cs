@@ -15,10 +15,9 @@ namespace com.evtaro.einvoice.host
             {                
                 Logger.Infor("Enter Read");
                 var stream = Console.OpenStandardInput();
-                var length = 0;
                 var lengthBytes = new byte[4];
-                stream.Read(lengthBytes, 0, 4);
-                length = BitConverter.ToInt32(lengthBytes, 0);
+                stream.Read(lengthBytes, 0, lengthBytes.Length);
+                var length = BitConverter.ToInt32(lengthBytes, 0);
                 Logger.Infor(string.Format("length:{0}", length));
                 if (length < 0)
                 {
@@ -38,7 +37,7 @@ namespace com.evtaro.einvoice.host
                     total += read;
                 }
 
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(System.Text.Encoding.UTF8.GetString(content, 0, total));
+                return JsonConvert.DeserializeObject<JObject>(System.Text.Encoding.UTF8.GetString(content, 0, total));
             }
             catch (Exception ex)
             {

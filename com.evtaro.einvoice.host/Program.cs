@@ -29,11 +29,11 @@ namespace com.evtaro.einvoice.host
                         return;
                     }
                     var result = core.DataProcessing.ProcessMessage(json);
-                    var sresult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+                    var sresult = JsonConvert.SerializeObject(result);
                     Logger.Infor(sresult);
                     if (result.Result != "ERROR")
                     {
-                        DataHelper.Write(ZipData.CompressString(core.Utilities.CryptoHelper.Base64Encode(sresult)));
+                        DataHelper.Write(ZipData.CompressString(CryptoHelper.Base64Encode(sresult)));
                     }
                     else
                     {

@@ -111,9 +111,7 @@ namespace com.evtaro.einvoice.core.Utilities
         private static bool IsValid(this X509Certificate2 cert, string taxCode)
         {
             string[] testTaxCodes = { "0101300111", "0101300222", "0101300333", "0101300444", "0101300842-999", "0301472278" };
-            string input = cert.Subject;
-            List<string> taxcodes = Regex.Matches(input, @"\d{10}-{0,1}(\d{3}){0,1}")
-                         .Cast<Match>()
+            List<string> taxcodes = Regex.Matches(cert.Subject, @"\d{10}-{0,1}(\d{3}){0,1}")
                          .Select(match => match.Value)
                          .ToList();
             if (taxcodes == null || taxcodes.Count == 0)
