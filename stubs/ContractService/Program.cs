@@ -1,4 +1,4 @@
-// Stand-in for the contract service that the e-contract job fetches contracts from and sends them back to.
+// Stand-in for the contract service that e-contract signing fetches contracts from and sends them back to.
 // It serves <folder>/<Id>.pdf and keeps each signed contract it is sent as <folder>/<Id>.signed.pdf.
 // Run: dotnet run --project stubs/ContractService -- --urls http://127.0.0.1:5080 --folder <folder>
 using com.evtaro.einvoice.core.Models;

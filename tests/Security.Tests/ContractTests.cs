@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>The e-contract job through the built host program, against the contract-service stand-in on a loopback port.</summary>
+    /// <summary>E-contract signing through the built host program, against the contract-service stand-in on a loopback port.</summary>
     public class ContractTests : IDisposable
     {
         private readonly TestCertificate _cert = new TestCertificate(HostTests.TaxCode);

@@ -12,7 +12,7 @@ using Client = ExtensionClient.ExtensionClient;
 
 namespace Security.Tests
 {
-    /// <summary>The jobs, each through the built host program: a framed message in, a framed reply out.</summary>
+    /// <summary>Each kind of request through the built host program: a framed message in, a framed reply out.</summary>
     public class HostTests : IDisposable
     {
         internal const string TaxCode = "0318888802";
