@@ -26,16 +26,7 @@ namespace com.evtaro.einvoice.host
 
                 // the length counts bytes: read exactly this message's bytes, then decode them
                 var content = new byte[length];
-                var total = 0;
-                while (total < length)
-                {
-                    var read = stream.Read(content, total, length - total);
-                    if (read <= 0)
-                    {
-                        break;
-                    }
-                    total += read;
-                }
+                var total = stream.ReadAtLeast(content, length, throwOnEndOfStream: false);
 
                 return JsonConvert.DeserializeObject<JObject>(System.Text.Encoding.UTF8.GetString(content, 0, total));
             }
